@@ -2,6 +2,7 @@ namespace Rendario.Mail.ExchangeSender
 {
   using System;
   using System.Linq;
+  using System.Net;
   using System.ServiceModel;
   using System.ServiceModel.Channels;
   using System.ServiceModel.Security;
@@ -54,7 +55,7 @@ namespace Rendario.Mail.ExchangeSender
           var request = Message.CreateMessage(MessageVersion.Soap11, CreateItemAction, CreateItem(message, attachments).CreateReader());
           using (var response = factory.CreateChannel().Send(request))
           {
-            reply = XElement.Load(response.GetReaderAtBodyContents());
+            reply = (XElement)XNode.ReadFrom(response.GetReaderAtBodyContents());
           }
         }
         finally
@@ -69,6 +70,13 @@ namespace Rendario.Mail.ExchangeSender
       catch (MessageSecurityException e)
       {
         throw new SendMailException(SendMailErrorCategory.Authentication, e);
+      }
+      catch (WebException e)
+      {
+        // Mono reports a refused logon as the HTTP 401 that it got.
+        var response = e.Response as HttpWebResponse;
+        throw new SendMailException(response != null && response.StatusCode == HttpStatusCode.Unauthorized ?
+          SendMailErrorCategory.Authentication : SendMailErrorCategory.Unknown, e);
       }
       catch (Exception e)
       {

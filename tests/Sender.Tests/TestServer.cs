@@ -45,6 +45,12 @@ namespace Rendario.Mail.Tests
       return new TestServer("-m aiosmtpd -n -l 127.0.0.1:{0} -c aiosmtpd.handlers.Mailbox {1}");
     }
 
+    public static TestServer StartExchange(string credentials)
+    {
+      string stub = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/exchange-server.py");
+      return new TestServer(stub + " --port {0} --out {1} " + credentials);
+    }
+
     /// <summary>
     /// Mail settings for a server at localhost:port, with nothing in the storage.
     /// </summary>
