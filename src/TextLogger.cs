@@ -1,0 +1,34 @@
+namespace Rendario.Mail
+{
+  using System;
+  using System.Globalization;
+  using System.IO;
+
+  /// <summary>
+  /// Writes one line per log call: the time, the category and the text.
+  /// </summary>
+  public class TextLogger : ILogger
+  {
+    public TextLogger(TextWriter writer)
+    {
+      Writer = writer;
+    }
+
+    public TextWriter Writer { get; private set; }
+
+    public void Log(LogCategory category, string format, params object[] args)
+    {
+      Write(category, args.Length == 0 ? format : String.Format(format, args));
+    }
+
+    public void LogError(LogCategory category, string message)
+    {
+      Write(category, "Error: " + message);
+    }
+
+    private void Write(LogCategory category, string text)
+    {
+      Writer.WriteLine("{0}\t{1}\t{2}", DateTime.Now.ToString(CultureInfo.InvariantCulture), category, text);
+    }
+  }
+}
