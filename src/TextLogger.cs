@@ -9,12 +9,12 @@ namespace Rendario.Mail
   /// </summary>
   public class TextLogger : ILogger
   {
+    private readonly TextWriter writer;
+
     public TextLogger(TextWriter writer)
     {
-      Writer = writer;
+      this.writer = writer;
     }
-
-    public TextWriter Writer { get; private set; }
 
     public void Log(LogCategory category, string format, params object[] args)
     {
@@ -28,7 +28,7 @@ namespace Rendario.Mail
 
     private void Write(LogCategory category, string text)
     {
-      Writer.WriteLine("{0}\t{1}\t{2}", DateTime.Now.ToString(CultureInfo.InvariantCulture), category, text);
+      writer.WriteLine("{0}\t{1}\t{2}", DateTime.Now.ToString(CultureInfo.InvariantCulture), category, text);
     }
   }
 }

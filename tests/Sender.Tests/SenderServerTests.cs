@@ -104,7 +104,6 @@ namespace Rendario.Mail.Tests
       Directory.Delete(SenderConfigurator.GetAttachmentFilesFolder());
       Assert.Equal("ConfigurationError", service.SendMail(new[] { "a@example.com" }, "S", MessageBodyFormat.Text, "body", null).ResultString);
       Assert.Equal("ConfigurationError", service.SendMailAsync(new[] { "a@example.com" }, "S", MessageBodyFormat.Text, "body", null).ResultString);
-      TestServer.MailSettings(25);
     }
 
     [Fact]
