@@ -3,8 +3,8 @@
 
 Listens on 127.0.0.1 only. Each message of a CreateItem posted to /EWS/Exchange.asmx is written to
 one file in --out: its recipients, subject, body type and body, then each attachment's name, length
-and decoded bytes. A message without ToRecipients is answered ErrorInvalidRecipients. With --user,
-requests need those Basic credentials.
+and decoded bytes. A message without ToRecipients is answered ErrorInvalidRecipients, one that
+cannot be written ErrorInternalServerError. With --user, requests need those Basic credentials.
 """
 import argparse
 import base64
@@ -19,22 +19,25 @@ REPLY = ('<s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/"><s:Bod
          '<m:CreateItemResponse xmlns:m="http://schemas.microsoft.com/exchange/services/2006/messages">'
          '<m:ResponseMessages>{}</m:ResponseMessages></m:CreateItemResponse></s:Body></s:Envelope>')
 SUCCESS = '<m:CreateItemResponseMessage ResponseClass="Success"><m:ResponseCode>NoError</m:ResponseCode></m:CreateItemResponseMessage>'
-ERROR = ('<m:CreateItemResponseMessage ResponseClass="Error"><m:MessageText>No recipients.</m:MessageText>'
-         '<m:ResponseCode>ErrorInvalidRecipients</m:ResponseCode></m:CreateItemResponseMessage>')
+ERROR = ('<m:CreateItemResponseMessage ResponseClass="Error"><m:MessageText>{}</m:MessageText>'
+         '<m:ResponseCode>{}</m:ResponseCode></m:CreateItemResponseMessage>')
 
 
 def save(message):
     recipients = [e.text for e in message.iter(T + 'EmailAddress')]
     if not recipients:
-        return ERROR
+        return ERROR.format('No recipients.', 'ErrorInvalidRecipients')
     body = message.find(T + 'Body')
     data = ('To: {}\nSubject: {}\nBodyType: {}\nBody: {}\n'.format(
         ', '.join(recipients), message.findtext(T + 'Subject'), body.get('BodyType'), body.text or '')).encode()
     for attachment in message.iter(T + 'FileAttachment'):
         content = base64.b64decode(attachment.findtext(T + 'Content'))
         data += 'Attachment: {} {}\n'.format(attachment.findtext(T + 'Name'), len(content)).encode() + content + b'\n'
-    with open(os.path.join(args.out, uuid.uuid4().hex), 'wb') as f:
-        f.write(data)
+    try:
+        with open(os.path.join(args.out, uuid.uuid4().hex), 'wb') as f:
+            f.write(data)
+    except OSError:
+        return ERROR.format('The message could not be stored.', 'ErrorInternalServerError')
     return SUCCESS
 
 

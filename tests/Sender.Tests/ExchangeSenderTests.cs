@@ -1,6 +1,7 @@
 namespace Rendario.Mail.Tests
 {
   using System;
+  using System.IO;
   using System.Linq;
   using System.Text;
   using Xunit;
@@ -73,6 +74,11 @@ namespace Rendario.Mail.Tests
         var e = Assert.Throws<SendMailException>(() =>
           new ExchangeSender.ExchangeSender(new ExchangeBindingFactory()).SendMail(message, server, null, null));
         Assert.Equal(SendMailErrorCategory.FailedRecipient, e.Category);
+
+        Directory.Delete(exchange.Folder, true);
+        var unknown = Send(Settings(exchange.Port));
+        Assert.Equal(SendMailErrorCategory.Unknown, Assert.IsType<SendMailException>(unknown.Exception).Category);
+        Assert.Contains("ErrorInternalServerError", unknown.ErrorMessage);
       }
 
       var closed = Send(Settings(TestServer.FreePort()));
