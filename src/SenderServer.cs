@@ -189,13 +189,6 @@ namespace Rendario.Mail
         return result;
       }
 
-      // Only one pending job is allowed; a second enqueue is refused until the current one is sent
-      // or discarded.
-      if (IsCurrentMailJobExists())
-      {
-        return new SendResult(OperationResult.Unavailable);
-      }
-
       List<string> copiedAttachmentFiles = null;
 
       if (!sendingMailSemaphore.WaitOne(0))
@@ -207,6 +200,13 @@ namespace Rendario.Mail
 
       try
       {
+        // Only one pending job is allowed; a second enqueue is refused until the current one is sent
+        // or discarded. Checked inside the gate, so two enqueues cannot both find no job.
+        if (IsCurrentMailJobExists())
+        {
+          return new SendResult(OperationResult.Unavailable);
+        }
+
         var currentMailJob = new MailJob();
         currentMailJob.CreationDateTimeUtc = DateTime.UtcNow;
         currentMailJob.Recipients = recipients;

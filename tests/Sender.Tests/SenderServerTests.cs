@@ -6,6 +6,8 @@ namespace Rendario.Mail.Tests
   using System.IO;
   using System.Linq;
   using System.Text;
+  using System.Threading;
+  using System.Threading.Tasks;
   using Xunit;
 
   public class SenderServerTests
@@ -61,6 +63,25 @@ namespace Rendario.Mail.Tests
         Assert.False(File.Exists(CurrentMailFileName));
         Assert.False(File.Exists(copy));
         service.Stop(5000);
+      }
+    }
+
+    [Fact]
+    public void OfEnqueuesMadeAtOnceOnlyOneIsQueued()
+    {
+      for (int round = 0; round < 200; round++)
+      {
+        ISenderContract service = new SenderContractService(TestServer.MailSettings(25), null, null);
+        var start = new Barrier(4);
+        var queued = Enumerable.Range(0, 4).Select(i => Task.Run(() =>
+        {
+          start.SignalAndWait();
+          return service.SendMailAsync(new[] { "a@example.com" }, "S" + i, MessageBodyFormat.Text, "body",
+            new[] { new Attachment("data.bin", Data) }).Succeeded;
+        })).ToArray();
+
+        Assert.Equal(1, queued.Count(task => task.Result));
+        Assert.Single(Directory.GetFiles(SenderConfigurator.GetAttachmentFilesFolder()));
       }
     }
 
