@@ -29,19 +29,20 @@ namespace Rendario.Mail
 
     public void Start()
     {
-      if (senderServer != null)
+      var server = senderServer;
+      if (server != null)
       {
-        senderServer.Start();
+        server.Start();
       }
     }
 
     public void Stop(int millisecondsTimeout)
     {
-      if (senderServer != null)
+      var server = senderServer;
+      if (server != null)
       {
         // The field is cleared before stopping, so calls that arrive during the stop see no server
         // and return Exception or false.
-        var server = senderServer;
         senderServer = null;
         server.Stop(millisecondsTimeout);
       }
@@ -49,20 +50,22 @@ namespace Rendario.Mail
 
     public void StopAsync()
     {
-      if (senderServer != null)
+      var server = senderServer;
+      if (server != null)
       {
-        senderServer.StopAsync();
+        server.StopAsync();
       }
     }
 
     public bool WaitStopped(int millisecondsTimeout)
     {
-      if (senderServer == null)
+      var server = senderServer;
+      if (server == null)
       {
         return true;
       }
 
-      var stopped = senderServer.WaitStopped(millisecondsTimeout);
+      var stopped = server.WaitStopped(millisecondsTimeout);
       
       if (stopped)
       {
@@ -77,9 +80,10 @@ namespace Rendario.Mail
 
     SendResult ISenderContract.SendMail(string[] recipients, string subject, MessageBodyFormat bodyFormat, string body, Attachment[] attachments)
     {
-      if (senderServer != null)
+      var server = senderServer;
+      if (server != null)
       {
-        return senderServer.SendMail(recipients, subject, bodyFormat, body, attachments);
+        return server.SendMail(recipients, subject, bodyFormat, body, attachments);
       }
 
       // Once stopped, every call fails with Exception rather than Unavailable.
@@ -88,9 +92,10 @@ namespace Rendario.Mail
 
     bool ISenderContract.IsReady()
     {
-      if (senderServer != null)
+      var server = senderServer;
+      if (server != null)
       {
-        return senderServer.IsReady();
+        return server.IsReady();
       }
 
       return false;
@@ -98,9 +103,10 @@ namespace Rendario.Mail
 
     SendResult ISenderContract.SendMailAsync(string[] recipients, string subject, MessageBodyFormat bodyFormat, string body, Attachment[] attachments)
     {
-      if (senderServer != null)
+      var server = senderServer;
+      if (server != null)
       {
-        return senderServer.EnqueueMail(recipients, subject, bodyFormat, body, attachments);
+        return server.EnqueueMail(recipients, subject, bodyFormat, body, attachments);
       }
 
       return new SendResult(OperationResult.Exception);
